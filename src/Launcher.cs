@@ -81,7 +81,7 @@ internal static class RuntimeRecovery {
         if (!File.Exists(pending)) { return; }
         // Reread after waiting, since a live updater may have finished or rewritten the record
         // meanwhile.
-        if (File.ReadAllText(pending).Trim() != string.Join("\n", body)) { throw new IOException("AI工坊的更新状态已变化。"); }
+        if (!File.ReadAllLines(pending).SequenceEqual(body)) { throw new IOException("AI工坊的更新状态已变化。"); }
         string deployments = Path.Combine(root, "packages", "deployments");
         string deployment = Path.Combine(deployments, body[0]);
         string previous = Path.Combine(deployment, "previous-current");

@@ -20,11 +20,11 @@ public class LauncherTests : IDisposable {
     }
 
     // The record's updater must be gone, so it names a process that has already exited.
-    private void WritePending(string name) {
+    private void WritePending(string name, string newline = "\n") {
         using (Process done = Process.Start(new ProcessStartInfo(Path.Combine(Built, "AIWorkshop.exe")) { UseShellExecute = false, RedirectStandardOutput = true })) {
             done.StandardOutput.ReadToEnd();
             done.WaitForExit();
-            File.WriteAllText(Pending, name + "\n" + done.Id + "\n");
+            File.WriteAllText(Pending, name + newline + done.Id + newline);
         }
     }
 
@@ -48,9 +48,12 @@ public class LauncherTests : IDisposable {
         Assert.Equal(4, exitCode);
     }
 
-    [Fact]
-    public void RestoresPreviousVersionBeforeStarting() {
-        WritePending("v2");
+    // The updater may write the record with Windows line endings.
+    [Theory]
+    [InlineData("\n")]
+    [InlineData("\r\n")]
+    public void RestoresPreviousVersionBeforeStarting(string newline) {
+        WritePending("v2", newline);
         Directory.CreateDirectory(Current);
         File.WriteAllText(Path.Combine(Current, "half"), "");
         PutMainProgram(Path.Combine(Deployment, "previous-current"));
